@@ -31,6 +31,21 @@ namespace StandaloneLoader
             }
         }
 
+        /// <summary>
+        /// Reads until count bytes are in the buffer or the stream ends, as a single Read may return
+        /// fewer bytes than asked. Returns the number of bytes read.
+        /// </summary>
+        private static int ReadFully(Stream input, byte[] buffer, int count)
+        {
+            int total = 0;
+            int bytesRead;
+            while (total < count && (bytesRead = input.Read(buffer, total, count - total)) > 0)
+            {
+                total += bytesRead;
+            }
+            return total;
+        }
+
         private static void DecompressToDirectory(string sCompressedFile, string sDir)
         {
             // Decompress to temp directory
@@ -51,7 +66,7 @@ namespace StandaloneLoader
         private static bool DecompressFile(string sDir, GZipStream zipStream)
         {
             var bytes = new byte[4];
-            if (zipStream.Read(bytes, 0, 4) < 4)
+            if (ReadFully(zipStream, bytes, 4) < 4)
             {
                 return false;
             }
@@ -61,14 +76,14 @@ namespace StandaloneLoader
             var sFileName = new StringBuilder();
             for (var i = 0; i < nFileNameLength; ++i)
             {
-                zipStream.Read(bytes, 0, 2);
+                ReadFully(zipStream, bytes, 2);
                 var c = BitConverter.ToChar(bytes, 0);
                 sFileName.Append(c);
             }
             var sCompleteFileName = sFileName.ToString();
 
             bytes = new byte[8];
-            zipStream.Read(bytes, 0, 8);
+            ReadFully(zipStream, bytes, 8);
             var nFileSize = BitConverter.ToInt64(bytes, 0);
 
             var targetFile = Path.Combine(sDir, sCompleteFileName);

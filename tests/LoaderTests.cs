@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using StandaloneLoader;
@@ -51,6 +52,17 @@ namespace EltadorLoader.Tests
             var proc = Process.Start(new ProcessStartInfo("xdotool", args) { UseShellExecute = false });
             proc.WaitForExit();
             return proc.ExitCode == 0;
+        }
+
+        // Returns a third of the bytes asked for, as a GZipStream may at the end of its input buffer.
+        private class ShortReadGZipStream : GZipStream
+        {
+            public ShortReadGZipStream(Stream stream) : base(stream, CompressionMode.Decompress) { }
+
+            public override int Read(byte[] array, int offset, int count)
+            {
+                return base.Read(array, offset, Math.Max(1, count / 3));
+            }
         }
 
         [Fact]
@@ -134,10 +146,16 @@ namespace EltadorLoader.Tests
             }
 
             new Program.StandaloneZip(archive).ExtractTo(Path.Combine(tempDir, "out"));
+            var decompressFile = typeof(Program).GetMethod("DecompressFile", BindingFlags.NonPublic | BindingFlags.Static);
+            using (var shortReads = new ShortReadGZipStream(File.OpenRead(archive)))
+            {
+                while ((bool)decompressFile.Invoke(null, new object[] { Path.Combine(tempDir, "short"), shortReads })) { }
+            }
 
             foreach (var file in files)
             {
                 Assert.Equal(file.Value, File.ReadAllBytes(Path.Combine(tempDir, "out", file.Key)));
+                Assert.Equal(file.Value, File.ReadAllBytes(Path.Combine(tempDir, "short", file.Key)));
             }
             Directory.Delete(tempDir, recursive: true);
         }
