@@ -141,7 +141,7 @@ namespace StandaloneLoader
             string tempFolderPath = System.IO.Path.GetTempPath();
             // The assembly name is in the folder name, so loaders with different names extract to
             // separate folders.
-            var tempExtractToPath = tempFolderPath + @"\EltadorStandalone_" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
+            var tempExtractToPath = tempFolderPath + @"\" + TARGET_NAME + "_" + System.Reflection.Assembly.GetExecutingAssembly().GetName().Name;
             bool ownsMutex = false;
             try
             {
@@ -179,7 +179,7 @@ namespace StandaloneLoader
                 }
 
                 //setup EltadorClient Executable path
-                var exePath = tempExtractToPath + @"\Bin64\EltadorClient.exe";
+                var exePath = tempExtractToPath + @"\Bin64\" + ELTADOR_CLIENT_NAME;
 
                 //Install Eltador dependencies
                 var eltadorDependencyInstaller = tempExtractToPath + @"\" + ELTADOR_DEPENDENCY_INSTALLER_NAME;
@@ -190,7 +190,7 @@ namespace StandaloneLoader
 
   
                 //start Eltador
-                Log("Starting EltadorClient.exe (" + exePath + ")");
+                Log("Starting " + ELTADOR_CLIENT_NAME + " (" + exePath + ")");
                 Process.Start(exePath);
             }
             catch (Exception ex)
