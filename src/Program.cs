@@ -77,8 +77,7 @@ namespace StandaloneLoader
             for (var i = 0; i < nFileNameLength; ++i)
             {
                 ReadFully(zipStream, bytes, 2);
-                var c = BitConverter.ToChar(bytes, 0);
-                sFileName.Append(c);
+                sFileName.Append(BitConverter.ToChar(bytes, 0));
             }
             var sCompleteFileName = sFileName.ToString();
 
@@ -127,8 +126,7 @@ namespace StandaloneLoader
             System.IO.StreamWriter file = System.IO.File.AppendText(Path.Combine(Path.GetTempPath(), "EltadorStandaloneLoader.log"));
             try
             {
-                var msgWithTime = DateTime.Now + ": " + msg;
-                file.WriteLine(msgWithTime);
+                file.WriteLine(DateTime.Now + ": " + msg);
             }
             finally
             {
@@ -197,10 +195,7 @@ namespace StandaloneLoader
             {
                 Log(ex.ToString());
 
-                MessageBoxIcon icon = MessageBoxIcon.Error;
-                MessageBoxButtons buttons = MessageBoxButtons.OK;
-
-                MessageBox.Show("Sorry, your Eltador Client was unable to start. Here is some more information about the error: \n\n" + ex, "Something went wrong ...", buttons, icon);
+                MessageBox.Show("Sorry, your Eltador Client was unable to start. Here is some more information about the error: \n\n" + ex, "Something went wrong ...", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 //Delete temp folder
                 if (Directory.Exists(tempExtractToPath))
